@@ -409,7 +409,10 @@ namespace YouTubeDownloader
 
         private void MainWindow_Resize(object sender, EventArgs e)
         {
-            setObjectSizes();
+            // Auto-scaling can resize the form inside InitializeComponent, before MainWindow_Load
+            // has added the columns that setObjectSizes sizes.
+            if (listView1.Columns.Count > 0)
+                setObjectSizes();
         }
 
         /// <summary>
