@@ -77,7 +77,7 @@ internal sealed record DownloadProgress(double? Percent, int Total, int Index, s
     {
         if (!doc.RootElement.TryGetProperty(key, out var element)
             || !double.TryParse(element.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-            || !double.IsFinite(value))
+            || double.IsNaN(value) || double.IsInfinity(value))
         {
             // Negative values pass through here; callers clamp them.
             return 0; // yt-dlp's "NA" counts as zero
@@ -93,7 +93,7 @@ internal sealed record DownloadProgress(double? Percent, int Total, int Index, s
     private static double? TryGetOptional(JsonDocument doc, string key)
         => doc.RootElement.TryGetProperty(key, out var element)
             && double.TryParse(element.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-            && double.IsFinite(value) && value >= 0 ? value : null;
+            && !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0 ? value : null;
 
     /// <summary>
     /// Only plain integer text is accepted, so a fractional byte count gives null.

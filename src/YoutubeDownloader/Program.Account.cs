@@ -70,7 +70,7 @@ internal sealed class AccountClient : IDisposable
     /// A null nickname means sign in and a non-null one means register. Both endpoints take the
     /// same body, and a sign-in also sends nickname as null.
     /// </summary>
-    public async Task<AccountProfile> SignInAsync(string email, string password, string? nickname, CancellationToken cancellationToken)
+    public async Task<AccountProfile> SignInAsync(string email, string password, string? nickname = null, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, nickname is null ? "account/login" : "account/register")
         {
@@ -89,19 +89,19 @@ internal sealed class AccountClient : IDisposable
         _token = login.Token; Profile = login.Account; return Profile;
     }
 
-    public async Task VerifyEmailAsync(string token, CancellationToken cancellationToken)
+    public async Task VerifyEmailAsync(string token, CancellationToken cancellationToken = default)
     {
         using var response = await _http.PostAsJsonAsync("account/verify-email", new { token }, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    public async Task ResendVerificationAsync(string email, string password, CancellationToken cancellationToken)
+    public async Task ResendVerificationAsync(string email, string password, CancellationToken cancellationToken = default)
     {
         using var response = await _http.PostAsJsonAsync("account/resend-verification", new { email, password }, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    public async Task<IReadOnlyList<AccountUsage>> HistoryAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AccountUsage>> HistoryAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Get, "account/history");
         using var response = await _http.SendAsync(request, cancellationToken);
@@ -111,7 +111,7 @@ internal sealed class AccountClient : IDisposable
         return (await response.Content.ReadFromJsonAsync<AccountHistory>(cancellationToken))?.Entries ?? [];
     }
 
-    public async Task<AccountProfile> RefreshProfileAsync(CancellationToken cancellationToken)
+    public async Task<AccountProfile> RefreshProfileAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Get, "account/me");
         using var response = await _http.SendAsync(request, cancellationToken);
@@ -122,7 +122,7 @@ internal sealed class AccountClient : IDisposable
         return Profile;
     }
 
-    public async Task<AccountQuota> QuotaAsync(CancellationToken cancellationToken)
+    public async Task<AccountQuota> QuotaAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Get, "account/quota");
         using var response = await _http.SendAsync(request, cancellationToken);
@@ -130,7 +130,7 @@ internal sealed class AccountClient : IDisposable
         return await response.Content.ReadFromJsonAsync<AccountQuota>(cancellationToken) ?? throw new InvalidDataException("Cuota inválida.");
     }
 
-    public async Task<IReadOnlyList<AccountPayment>> PaymentsAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AccountPayment>> PaymentsAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Get, "account/payments");
         using var response = await _http.SendAsync(request, cancellationToken);
@@ -138,7 +138,7 @@ internal sealed class AccountClient : IDisposable
         return (await response.Content.ReadFromJsonAsync<AccountPayments>(cancellationToken))?.Entries ?? throw new InvalidDataException("Pagos inválidos.");
     }
 
-    public async Task<IReadOnlyList<AccountQueueItem>> QueueAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AccountQueueItem>> QueueAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Get, "account/queue");
         using var response = await _http.SendAsync(request, cancellationToken);
@@ -146,7 +146,7 @@ internal sealed class AccountClient : IDisposable
         return (await response.Content.ReadFromJsonAsync<AccountQueueResponse>(cancellationToken))?.Entries ?? throw new InvalidDataException("Cola inválida.");
     }
 
-    public async Task<IReadOnlyList<long>> EnqueueAsync(IReadOnlyList<AccountQueueInput> items, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<long>> EnqueueAsync(IReadOnlyList<AccountQueueInput> items, CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Post, "account/queue/add");
         request.Content = JsonContent.Create(new { items });
@@ -159,7 +159,7 @@ internal sealed class AccountClient : IDisposable
         return queue.Added;
     }
 
-    public async Task RemoveQueueItemAsync(long id, CancellationToken cancellationToken)
+    public async Task RemoveQueueItemAsync(long id, CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Post, "account/queue/remove");
         request.Content = JsonContent.Create(new { id });
@@ -170,7 +170,7 @@ internal sealed class AccountClient : IDisposable
     /// <summary>
     /// The free queue is sent without authorization and relies only on the guest key header.
     /// </summary>
-    public async Task<IReadOnlyList<AccountQueueItem>> FreeQueueAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<AccountQueueItem>> FreeQueueAsync(CancellationToken cancellationToken = default)
     {
         using var response = await _http.GetAsync("account/free-queue", cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -178,7 +178,7 @@ internal sealed class AccountClient : IDisposable
             ?? throw new InvalidDataException("Cola gratuita inválida.");
     }
 
-    public async Task<IReadOnlyList<long>> EnqueueFreeAsync(IReadOnlyList<AccountQueueInput> items, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<long>> EnqueueFreeAsync(IReadOnlyList<AccountQueueInput> items, CancellationToken cancellationToken = default)
     {
         using var response = await _http.PostAsJsonAsync("account/free-queue/add", new { items }, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
@@ -188,13 +188,13 @@ internal sealed class AccountClient : IDisposable
         return queue.Added;
     }
 
-    public async Task RemoveFreeQueueItemAsync(long id, CancellationToken cancellationToken)
+    public async Task RemoveFreeQueueItemAsync(long id, CancellationToken cancellationToken = default)
     {
         using var response = await _http.PostAsJsonAsync("account/free-queue/remove", new { id }, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    public async Task SignOutAsync(CancellationToken cancellationToken)
+    public async Task SignOutAsync(CancellationToken cancellationToken = default)
     {
         using var request = Authorized(HttpMethod.Post, "account/logout");
         // An empty JSON object is sent so the logout POST carries a body.
@@ -231,7 +231,7 @@ internal sealed class AccountClient : IDisposable
         // resend instead of a generic failure.
         if (code is "EMAIL_UNVERIFIED" or "EMAIL_DELIVERY_FAILED")
             throw new EmailVerificationRequiredException(message ?? "Verifica tu correo.");
-        throw new HttpRequestException(message ?? $"El servicio respondió {(int)response.StatusCode}.", null, response.StatusCode);
+        throw new HttpRequestException(message ?? $"El servicio respondió {(int)response.StatusCode}.");
     }
 
     public void Dispose() => _http.Dispose();

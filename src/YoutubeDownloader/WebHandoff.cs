@@ -129,7 +129,7 @@ internal sealed record WebHandoff(string Url, bool Playlist, bool Audio, string 
         for (var attempt = 0; attempt < 30; attempt++)
         {
             var window = FindWindow(null, "SUPER TUBE DOWNLOADER X");
-            if (window != nint.Zero)
+            if (window != IntPtr.Zero)
             {
                 // 9 is SW_RESTORE, which brings the window back from a minimized state before it
                 // is focused.
@@ -144,7 +144,7 @@ internal sealed record WebHandoff(string Url, bool Playlist, bool Audio, string 
                     var data = new CopyData { Tag = CopyDataTag, ByteCount = (protocolUri.Length + 1) * 2, Data = pointer };
                     // Success needs both a delivered message within 3 seconds and the receiver
                     // returning 1.
-                    return SendMessageTimeout(window, CopyDataMessage, nint.Zero, ref data, SendTimeoutAbortIfHung, 3000, out var result) != nint.Zero && result == 1;
+                    return SendMessageTimeout(window, CopyDataMessage, IntPtr.Zero, ref data, SendTimeoutAbortIfHung, 3000, out var result) != IntPtr.Zero && result == 1;
                 }
                 finally { Marshal.FreeHGlobal(pointer); }
             }
@@ -156,11 +156,11 @@ internal sealed record WebHandoff(string Url, bool Playlist, bool Audio, string 
     internal static bool TryReadCopyData(nint lParam, out string value)
     {
         value = string.Empty;
-        if (lParam == nint.Zero) { return false; }
+        if (lParam == IntPtr.Zero) { return false; }
         var data = Marshal.PtrToStructure<CopyData>(lParam);
         // An even length of 2 to 32768 bytes bounds the read; subtracting one character drops the
         // terminator the sender counted.
-        if (data.Tag != CopyDataTag || data.Data == nint.Zero || data.ByteCount is < 2 or > 32_768 || data.ByteCount % 2 != 0) { return false; }
+        if (data.Tag != CopyDataTag || data.Data == IntPtr.Zero || data.ByteCount is < 2 or > 32_768 || data.ByteCount % 2 != 0) { return false; }
         value = Marshal.PtrToStringUni(data.Data, data.ByteCount / 2 - 1) ?? string.Empty;
         return true;
     }

@@ -1,0 +1,248 @@
+// Stand-in for the yt-dlp tool, not the real one: it does yt-dlp's work on a local video library
+// (the folder named by the environment variable YTDLP_STANDIN_LIBRARY, made by
+// stubs/make-library.sh) instead of YouTube. It answers -J with the info JSON, selects formats from
+// -f selectors, fills the -o output template and the --progress-template, merges, extracts audio
+// and converts through Debian's ffmpeg, and prints yt-dlp-style ERROR lines (an unknown video; a
+// library entry marked forbidden answers "HTTP Error 403: Forbidden").
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+static class Program
+{
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+    static string library;
+    static readonly Dictionary<string, string> Options = new Dictionary<string, string>();
+    static readonly HashSet<string> Flags = new HashSet<string>();
+
+    static int Main(string[] args)
+    {
+        Console.OutputEncoding = new UTF8Encoding(false);
+        string url = null;
+        string[] valued = { "-f", "-o", "--concurrent-fragments", "--audio-format", "--merge-output-format", "--recode-video", "--print", "--progress-template" };
+        string[] flags = { "-J", "--dump-single-json", "--flat-playlist", "--yes-playlist", "--no-playlist", "-x", "--extract-audio", "--newline", "--no-simulate", "--force-overwrites", "--version" };
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (valued.Contains(args[i]) && i + 1 < args.Length) Options[args[i]] = args[++i];
+            else if (flags.Contains(args[i])) Flags.Add(args[i] == "--dump-single-json" ? "-J" : args[i] == "-x" ? "--extract-audio" : args[i]);
+            else if (args[i].StartsWith("-")) return Fail("yt-dlp: error: no such option: " + args[i], 2);
+            else url = args[i];
+        }
+        if (Flags.Contains("--version")) { Console.WriteLine("2099.01.01 (stand-in)"); return 0; }
+        library = Environment.GetEnvironmentVariable("YTDLP_STANDIN_LIBRARY");
+        if (string.IsNullOrEmpty(library) || !Directory.Exists(library)) return Fail("ERROR: YTDLP_STANDIN_LIBRARY does not name the stand-in's video library");
+        if (url == null) return Fail("yt-dlp: error: You must provide at least one URL.", 2);
+
+        Match video = Regex.Match(url, @"(?:[?&]v=|youtu\.be/|/shorts/)([A-Za-z0-9_-]{11})");
+        Match list = Regex.Match(url, @"[?&]list=([A-Za-z0-9_-]+)");
+        bool playlist = list.Success && (!video.Success || Flags.Contains("--yes-playlist")) && !(video.Success && Flags.Contains("--no-playlist"));
+        if (!playlist && !video.Success) return Fail("ERROR: [generic] Unsupported URL: " + url);
+
+        var videos = new List<Dictionary<string, object>>();
+        Dictionary<string, object> playlistInfo = null;
+        if (playlist)
+        {
+            string file = Path.Combine(library, "playlists", list.Groups[1].Value + ".json");
+            if (!File.Exists(file)) return Fail("ERROR: [youtube:tab] " + list.Groups[1].Value + ": The playlist does not exist");
+            playlistInfo = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+            foreach (object id in (ArrayList)playlistInfo["entries"]) videos.Add(Load((string)id));
+        }
+        else videos.Add(Load(video.Groups[1].Value));
+        if (videos.Contains(null)) return Fail("ERROR: [youtube] " + (video.Success ? video.Groups[1].Value : "entry") + ": Video unavailable");
+
+        if (Flags.Contains("-J"))
+        {
+            object result = videos[0];
+            if (playlist)
+                result = new Dictionary<string, object> {
+                    { "_type", "playlist" }, { "id", playlistInfo["id"] }, { "title", playlistInfo["title"] }, { "playlist_count", videos.Count },
+                    { "entries", Flags.Contains("--flat-playlist")
+                        ? videos.Select(v => (object)new Dictionary<string, object> { { "_type", "url" }, { "id", v["id"] }, { "title", v["title"] }, { "url", "https://www.youtube.com/watch?v=" + v["id"] } }).ToList()
+                        : videos.Cast<object>().ToList() } };
+            Console.WriteLine(Json.Serialize(result));
+            return 0;
+        }
+        // --print alone only simulates, as in yt-dlp.
+        if (Options.ContainsKey("--print") && !Flags.Contains("--no-simulate")) return 0;
+        for (int i = 0; i < videos.Count; i++)
+        {
+            int code = Download(videos[i], playlist ? i + 1 : (int?)null, videos.Count, playlistInfo);
+            if (code != 0) return code;
+        }
+        return 0;
+    }
+
+    static int Fail(string message, int code = 1)
+    {
+        Console.Error.WriteLine(message);
+        return code;
+    }
+
+    static Dictionary<string, object> Load(string id)
+    {
+        string file = Path.Combine(library, id, "info.json");
+        if (!File.Exists(file)) return null;
+        var info = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+        info["webpage_url"] = "https://www.youtube.com/watch?v=" + id;
+        return info;
+    }
+
+    static IEnumerable<Dictionary<string, object>> Formats(Dictionary<string, object> info) =>
+        ((ArrayList)info["formats"]).Cast<Dictionary<string, object>>();
+
+    static bool Has(Dictionary<string, object> format, string codec) => format.ContainsKey(codec) && (string)format[codec] != "none";
+
+    static int Height(Dictionary<string, object> format) => format.ContainsKey("height") && format["height"] != null ? System.Convert.ToInt32(format["height"], CultureInfo.InvariantCulture) : 0;
+
+    /// <summary>Resolves one selector such as "bv[height&lt;=720]+ba/b[height&lt;=720]", "137+ba", "ba" or "18".</summary>
+    static List<Dictionary<string, object>> Select(Dictionary<string, object> info, string selector)
+    {
+        foreach (string alternative in selector.Split('/'))
+        {
+            var chosen = new List<Dictionary<string, object>>();
+            foreach (string piece in alternative.Split('+'))
+            {
+                Match m = Regex.Match(piece, @"^([^\[]+)((?:\[[a-z_]+(?:<=|>=|<|>|=)\d+\])*)$");
+                if (!m.Success) break;
+                IEnumerable<Dictionary<string, object>> candidates = Formats(info);
+                string name = m.Groups[1].Value;
+                if (name == "b" || name == "best") candidates = candidates.Where(f => Has(f, "vcodec") && Has(f, "acodec"));
+                else if (name == "bv" || name == "bestvideo") candidates = candidates.Where(f => Has(f, "vcodec") && !Has(f, "acodec"));
+                else if (name == "ba" || name == "bestaudio") candidates = candidates.Where(f => Has(f, "acodec") && !Has(f, "vcodec"));
+                else candidates = candidates.Where(f => (string)f["format_id"] == name);
+                foreach (Match filter in Regex.Matches(m.Groups[2].Value, @"\[([a-z_]+)(<=|>=|<|>|=)(\d+)\]"))
+                {
+                    int limit = int.Parse(filter.Groups[3].Value, CultureInfo.InvariantCulture);
+                    string op = filter.Groups[2].Value;
+                    candidates = candidates.Where(f => op == "<=" ? Height(f) <= limit : op == ">=" ? Height(f) >= limit : op == "<" ? Height(f) < limit : op == ">" ? Height(f) > limit : Height(f) == limit);
+                }
+                var best = candidates.OrderByDescending(Height).ThenByDescending(f => new FileInfo(Path.Combine(library, (string)info["id"], (string)f["file"])).Length).FirstOrDefault();
+                if (best == null) break;
+                chosen.Add(best);
+            }
+            if (chosen.Count == alternative.Split('+').Length) return chosen;
+        }
+        return null;
+    }
+
+    static int Download(Dictionary<string, object> info, int? index, int count, Dictionary<string, object> playlistInfo)
+    {
+        string id = (string)info["id"];
+        string selector;
+        var formats = Select(info, Options.TryGetValue("-f", out selector) ? selector : "bv+ba/b");
+        if (formats == null) return Fail("ERROR: [youtube] " + id + ": Requested format is not available. Use --list-formats for a list of available formats");
+        if (true.Equals(info["forbidden"])) return Fail("ERROR: unable to download video data: HTTP Error 403: Forbidden");
+
+        string ext = (string)formats[0]["ext"];
+        if (formats.Count > 1)
+        {
+            string merge;
+            ext = Options.TryGetValue("--merge-output-format", out merge) ? merge
+                : ext == "mp4" && (string)formats[1]["ext"] == "m4a" ? "mp4" : "mkv";
+        }
+        var fields = new Dictionary<string, object>(info) { { "ext", ext }, { "format_id", string.Join("+", formats.Select(f => f["format_id"])) } };
+        if (index.HasValue)
+        {
+            fields["playlist_index"] = index.Value.ToString(new string('0', count.ToString(CultureInfo.InvariantCulture).Length), CultureInfo.InvariantCulture);
+            fields["playlist_count"] = fields["n_entries"] = count;
+            fields["playlist_title"] = fields["playlist"] = playlistInfo["title"];
+            fields["playlist_id"] = playlistInfo["id"];
+        }
+        string template;
+        string output = Fill(Options.TryGetValue("-o", out template) ? template : "%(title)s [%(id)s].%(ext)s", key => fields.ContainsKey(key) ? fields[key] : null);
+        string directory = Path.GetDirectoryName(Path.GetFullPath(output));
+        Directory.CreateDirectory(directory);
+        string stem = Path.Combine(directory, Path.GetFileNameWithoutExtension(output));
+
+        var parts = new List<string>();
+        foreach (var format in formats)
+        {
+            string part = formats.Count > 1 ? stem + ".f" + format["format_id"] + "." + format["ext"] : output;
+            Console.WriteLine("[download] Destination: " + part);
+            Transfer(Path.Combine(library, id, (string)format["file"]), part, fields);
+            parts.Add(part);
+        }
+        string final = output;
+        if (formats.Count > 1)
+        {
+            Console.WriteLine("[Merger] Merging formats into \"" + final + "\"");
+            FFmpeg("-i \"" + parts[0] + "\" -i \"" + parts[1] + "\" -map 0:v:0 -map 1:a:0 -c copy \"" + final + "\"");
+            foreach (string part in parts) File.Delete(part);
+        }
+        string audioFormat;
+        if (Flags.Contains("--extract-audio"))
+        {
+            string target = Options.TryGetValue("--audio-format", out audioFormat) && audioFormat != "best" ? audioFormat : "m4a";
+            string codec = new Dictionary<string, string> { { "mp3", "-c:a libmp3lame -q:a 4" }, { "m4a", "-c:a aac" }, { "opus", "-c:a libopus" }, { "wav", "" }, { "flac", "-c:a flac" } }[target];
+            final = Convert(final, stem + "." + target, "-vn " + codec, "[ExtractAudio] Destination: ");
+        }
+        string recode;
+        if (Options.TryGetValue("--recode-video", out recode) && Path.GetExtension(final) != "." + recode)
+            final = Convert(final, stem + "." + recode, recode == "webm" ? "-c:v libvpx -deadline realtime -c:a libopus" : recode == "mp4" ? "-c:v libx264 -preset ultrafast -c:a aac" : "-c copy", "[VideoConvertor] Converting video; Destination: ");
+        string print;
+        if (Options.TryGetValue("--print", out print) && print == "after_move:filepath") Console.WriteLine(final);
+        return 0;
+    }
+
+    static string Convert(string source, string target, string arguments, string message)
+    {
+        Console.WriteLine(message + target);
+        FFmpeg("-i \"" + source + "\" " + arguments + " \"" + target + "\"");
+        if (source != target) File.Delete(source);
+        return target;
+    }
+
+    static void FFmpeg(string arguments)
+    {
+        using (var process = Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel error -y " + arguments) { UseShellExecute = false, RedirectStandardError = true }))
+        {
+            string error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0) throw new IOException("ffmpeg failed: " + error);
+        }
+    }
+
+    /// <summary>Copies the media file in steps, printing a progress line per step.</summary>
+    static void Transfer(string source, string destination, Dictionary<string, object> fields)
+    {
+        byte[] bytes = File.ReadAllBytes(source);
+        string template;
+        Options.TryGetValue("--progress-template", out template);
+        var clock = Stopwatch.StartNew();
+        using (var output = File.Create(destination))
+            for (int done = 0, step = Math.Max(1, bytes.Length / 20); done < bytes.Length;)
+            {
+                Thread.Sleep(40);
+                int chunk = Math.Min(step, bytes.Length - done);
+                output.Write(bytes, done, chunk);
+                done += chunk;
+                double speed = done / Math.Max(0.001, clock.Elapsed.TotalSeconds);
+                var progress = new Dictionary<string, object> {
+                    { "downloaded_bytes", done }, { "total_bytes", bytes.Length }, { "status", done == bytes.Length ? "finished" : "downloading" },
+                    { "speed", Math.Round(speed) }, { "eta", (int)Math.Ceiling((bytes.Length - done) / speed) } };
+                if (template == null)
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[download] {0,5:0.0}% of {1} bytes", done * 100.0 / bytes.Length, bytes.Length));
+                else
+                    Console.WriteLine(Fill(Regex.Replace(template, "^download:", ""), key =>
+                        key.StartsWith("progress.") ? (progress.ContainsKey(key.Substring(9)) ? progress[key.Substring(9)] : null)
+                        : key.StartsWith("info.") && fields.ContainsKey(key.Substring(5)) ? fields[key.Substring(5)] : null));
+            }
+    }
+
+    /// <summary>Fills %(a,b)s fields with the first value that exists, else "NA"; %% is a literal %.</summary>
+    static string Fill(string template, Func<string, object> lookup) =>
+        Regex.Replace(template, @"%%|%\(([^)]+)\)s", m =>
+        {
+            if (m.Value == "%%") return "%";
+            object value = m.Groups[1].Value.Split(',').Select(key => lookup(key.Trim())).FirstOrDefault(v => v != null);
+            return value == null ? "NA" : System.Convert.ToString(value, CultureInfo.InvariantCulture);
+        });
+}
