@@ -24,7 +24,7 @@ internal sealed class MainForm : Form
 
     private readonly WebHandoff? _pendingRequest;
     private DownloadPreferences _preferences;
-    private readonly MenuStrip _menu = new() { Dock = DockStyle.Top };
+    private readonly MenuStrip _menu = new() { Dock = DockStyle.Top, ForeColor = SystemColors.MenuText };
     private readonly TextBox _link = new() { Width = 560, Font = new Font("Segoe UI", 11F), AccessibleName = "Enlace de YouTube" };
     private readonly StudioButton _download = new() { Text = "Descargar", Tag = "primary", Size = new Size(130, 34), Enabled = false };
     private readonly StudioButton _enqueue = new() { Text = "Agregar a la cola", Size = new Size(160, 34), Enabled = false };
