@@ -74,7 +74,9 @@ static class Program
         if (Options.ContainsKey("--print") && !Flags.Contains("--no-simulate")) return 0;
         for (int i = 0; i < videos.Count; i++)
         {
-            int code = Download(videos[i], playlist ? i + 1 : (int?)null, videos.Count, playlistInfo);
+            int code;
+            try { code = Download(videos[i], playlist ? i + 1 : (int?)null, videos.Count, playlistInfo); }
+            catch (IOException ex) { code = Fail("ERROR: Postprocessing: " + ex.Message); }
             if (code != 0) return code;
         }
         return 0;
@@ -195,6 +197,7 @@ static class Program
     static string Convert(string source, string target, string arguments, string message)
     {
         Console.WriteLine(message + target);
+        if (source == target) return target; // already in the target format
         FFmpeg("-i \"" + source + "\" " + arguments + " \"" + target + "\"");
         if (source != target) File.Delete(source);
         return target;

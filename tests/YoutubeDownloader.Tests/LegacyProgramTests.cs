@@ -45,7 +45,7 @@ public class LegacyProgramTests
             UiThread.Field<ToolStripMenuItem>(form, "exitToolStripMenuItem").PerformClick();
             return false;
         });
-        Assert.True(prompted && about);
+        Assert.True(prompted && about, $"prompted {prompted}, about {about}");
         Assert.Null(RegControl.readValue("SerialCode"));
         var files = Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(name => name).ToArray();
         Assert.Equal(new[] { "Clip de prueba dos.FLV", "Clip de prueba uno.FLV" }, files);

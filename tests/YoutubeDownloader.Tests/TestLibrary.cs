@@ -52,37 +52,66 @@ internal static class TestLibrary
     }
 }
 
-/// <summary>Runs a form's message loop on its own STA thread, with a tick that drives the test.</summary>
+/// <summary>
+/// Shows forms on one UI thread for the whole run, with a tick that drives the test: under Mono the
+/// first thread that creates a control keeps Windows Forms' synchronization context, so a second UI
+/// thread would never get its awaits back.
+/// </summary>
 internal static class UiThread
 {
+    private static readonly Control Marshal = Start();
+
+    /// <summary>Starts the UI thread when the test assembly loads, before any test makes a control.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() => Marshal.GetHashCode();
+
+    private static Control Start()
+    {
+        Control? control = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            control = new Control();
+            control.CreateControl();
+            ready.Set();
+            // Application.Exit ends a loop; the next test gets a new one.
+            while (true) Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return control!;
+    }
+
     public static void Run(Func<Form> create, Func<Form, bool> tick, int seconds = 60)
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Marshal.BeginInvoke(new Action(() =>
         {
             try
             {
                 var form = create();
                 var deadline = DateTime.UtcNow.AddSeconds(seconds);
                 var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                form.FormClosed += (_, _) => { timer.Stop(); done.TrySetResult(true); };
                 timer.Tick += (_, _) =>
                 {
                     try
                     {
+                        // Application.Exit takes the form out of the open forms without FormClosed.
+                        if (!Application.OpenForms.Cast<Form>().Contains(form)) { timer.Stop(); done.TrySetResult(true); return; }
                         if (DateTime.UtcNow > deadline) throw new TimeoutException("The form did not finish in time.");
                         if (tick(form)) { timer.Stop(); form.Close(); }
                     }
-                    catch (Exception ex) { failure ??= ex; timer.Stop(); form.Close(); }
+                    catch (Exception ex) { timer.Stop(); done.TrySetException(ex); form.Close(); }
                 };
                 timer.Start();
-                Application.Run(form);
+                form.Show();
             }
-            catch (Exception ex) { failure ??= ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(seconds + 30))) throw new TimeoutException("The form's message loop did not end.");
-        if (failure is not null) throw new InvalidOperationException("UI test failed", failure);
+            catch (Exception ex) { done.TrySetException(ex); }
+        }));
+        try { if (!done.Task.Wait(TimeSpan.FromSeconds(seconds + 30))) throw new TimeoutException("The form did not close."); }
+        catch (AggregateException ex) { throw new InvalidOperationException("UI test failed", ex.InnerException); }
     }
 
     public static T Field<T>(object owner, string name) =>
