@@ -10,7 +10,7 @@ namespace YoutubeDownloader;
 /// The main window: the link box, direct downloads and the queue through the bundled yt-dlp, the
 /// activity log, the integrated browser, the menus and the light or dark theme.
 /// </summary>
-internal sealed class MainForm : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>One prepared download: options and destination are chosen when it is added.</summary>
     private sealed class QueueItem(string url, bool playlist, string title, DownloadOptions options)
@@ -101,6 +101,7 @@ internal sealed class MainForm : Form
                 Item("Tema claro u oscuro", ToggleTheme)),
             new ToolStripMenuItem("Herramientas", null,
                 Item("Preferencias de descarga", EditPreferences)),
+            BuildAccountMenu(),
             new ToolStripMenuItem("Ayuda", null,
                 Item("Cómo funciona y guía de opciones", ShowHelp, Keys.F1),
                 Item("Acerca de", () => MessageBox.Show(this, $"{StudioTheme.ApplicationName} {GetType().Assembly.GetName().Version}\nVelvilio\n\nDescarga con yt-dlp y FFmpeg; navegador integrado con WebView2.",
@@ -156,6 +157,12 @@ internal sealed class MainForm : Form
         Controls.Add(_browserPanel);
         Controls.Add(header);
         Controls.Add(_menu);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) _account?.Dispose();
+        base.Dispose(disposing);
     }
 
     protected override void WndProc(ref Message m)
@@ -556,6 +563,7 @@ internal sealed class MainForm : Form
             ["Editar", "Pegar enlace", "Pausar todo", "Continuar todo", "Quitar todos"],
             ["Ver", "Navegador integrado", "Actividad", "Cola", "Limpiar enlace", "Limpiar actividad", "Tema claro u oscuro"],
             ["Herramientas", "Preferencias de descarga"],
+            ["Cuenta", "Iniciar sesión o registrarse", "Mi cuenta", "Cola de la cuenta", "Cerrar sesión"],
             ["Ayuda", "Cómo funciona y guía de opciones", "Acerca de"]];
         foreach (var menu in expected)
         {

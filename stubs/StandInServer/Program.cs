@@ -1,5 +1,6 @@
 // Stand-in, not the real service: a plain HTTP server on 127.0.0.1 that plays the old video site
-// for the older Windows Forms program, from a local library made by stubs/make-library.sh.
+// for the older Windows Forms program, from a local library made by stubs/make-library.sh, and the
+// account service for the main program (AccountService.cs, under /supertubedownloaderx/api/).
 //   GET /watch?v=ID                         the watch page: its <title> line and its swfArgs line
 //   GET /get_video?video_id=ID&t=TOKEN[&fmt=6]  the media bytes, only with a token this server issued
 // Usage: StandInServer.exe PORT LIBRARY
@@ -18,6 +19,7 @@ namespace StandInServer
         private readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         private readonly string library;
         public int Port { get; }
+        public AccountService Accounts { get; } = new AccountService();
 
         public Server(int port, string library)
         {
@@ -50,6 +52,7 @@ namespace StandInServer
         private void Handle(HttpListenerRequest request, HttpListenerResponse response)
         {
             string path = request.Url.AbsolutePath;
+            if (path.StartsWith(AccountService.BasePath)) { Accounts.Handle(request, response); return; }
             string id = request.QueryString[path == "/watch" ? "v" : "video_id"] ?? "";
             Dictionary<string, object> info = Video(id);
             if (info == null || (path != "/watch" && path != "/get_video")) { response.StatusCode = 404; return; }
