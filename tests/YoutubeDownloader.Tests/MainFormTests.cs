@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 
 namespace YoutubeDownloader.Tests;
@@ -13,34 +12,36 @@ public class MainFormTests
 
     private static List<string> Activity(MainForm form) => UiThread.Field<ListBox>(form, "_activity").Items.Cast<string>().ToList();
 
-    /// <summary>Shows the form, answers the options dialog (after <paramref name="choose"/>) and runs <paramref name="step"/> until it is done.</summary>
+    /// <summary>Shows the form, answers the options dialog (after <paramref name="choose"/>) and runs <paramref name="step"/> until it is done;
+    /// a failure carries the activity log.</summary>
     private void Run(Func<MainForm> create, Func<MainForm, bool> step, Action<MediaOptionsDialog>? choose = null)
     {
         var activity = new List<string>();
-        try { Run(create, form => { activity = Activity(form); return step(form); }, choose, 0); }
+        try
+        {
+            UiThread.Run(() =>
+            {
+                var form = create();
+                form.AskDestination = (title, extension, playlist) =>
+                {
+                    _asked.Add((title, extension, playlist));
+                    return playlist ? _output : Path.Combine(_output, title + "." + extension);
+                };
+                return form;
+            }, form =>
+            {
+                if (Application.OpenForms.OfType<MediaOptionsDialog>().FirstOrDefault() is { } dialog)
+                {
+                    choose?.Invoke(dialog);
+                    ((Button)dialog.AcceptButton).PerformClick();
+                    return false;
+                }
+                activity = Activity((MainForm)form);
+                return form.Visible && step((MainForm)form);
+            }, 120);
+        }
         catch (InvalidOperationException ex) { throw new InvalidOperationException(string.Join("\n", activity), ex); }
     }
-
-    private void Run(Func<MainForm> create, Func<MainForm, bool> step, Action<MediaOptionsDialog>? choose, int _) =>
-        UiThread.Run(() =>
-        {
-            var form = create();
-            form.AskDestination = (title, extension, playlist) =>
-            {
-                _asked.Add((title, extension, playlist));
-                return playlist ? _output : Path.Combine(_output, title + "." + extension);
-            };
-            return form;
-        }, form =>
-        {
-            if (Application.OpenForms.OfType<MediaOptionsDialog>().FirstOrDefault() is { } dialog)
-            {
-                choose?.Invoke(dialog);
-                ((Button)dialog.AcceptButton).PerformClick();
-                return false;
-            }
-            return form.Visible && step((MainForm)form);
-        }, 120);
 
     private static string Streams(string file) =>
         TestLibrary.Run("ffprobe", $"-v error -show_entries stream=codec_name -of csv=p=0 \"{file}\"").Replace("\n", " ").Trim();
