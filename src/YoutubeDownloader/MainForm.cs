@@ -223,8 +223,7 @@ internal sealed partial class MainForm : Form
         using MediaOptionsDialog dialog = new(empty.RootElement, _preferences) { Text = "Preferencias de descarga" };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var selection = dialog.Selection;
-        var cap = Regex.Match(selection.Selector, @"height<=(\d+)");
-        _preferences = new DownloadPreferences(false, selection.Audio, cap.Success ? int.Parse(cap.Groups[1].Value, CultureInfo.InvariantCulture) : 0, selection.Container, selection.Fragments);
+        _preferences = new DownloadPreferences(false, selection.Audio, HeightCap(selection.Selector) ?? 0, selection.Container, selection.Fragments);
         try { _preferences.Save(); Log("Preferencias de descarga guardadas."); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Log("No se pudieron guardar las preferencias: " + ex.Message); }
     }
@@ -344,7 +343,7 @@ internal sealed partial class MainForm : Form
         List<string> errors = [], files = [];
         try
         {
-            await BundledRuntime.EnsureReadyAsync();
+            // PrepareAsync, which built every item, has already extracted the tool.
             var arguments = item.Options.Arguments() + " --newline --no-simulate --force-overwrites --print after_move:filepath --progress-template " +
                 DownloadOptions.Quote(DownloadProgress.Template) + (item.Playlist ? " --yes-playlist " : " --no-playlist ") + DownloadOptions.Quote(item.Url);
             using var process = Process.Start(BundledRuntime.StartInfo(arguments))!;
@@ -476,8 +475,14 @@ internal sealed partial class MainForm : Form
     internal static (string Remote, string Format) AccountFormat(DownloadOptions options)
     {
         if (options.Audio) return ("audio", options.Container == "original" ? "m4a" : options.Container);
-        var cap = Regex.Match(options.Selector, @"height<=(\d+)");
-        return ("merge." + (cap.Success ? cap.Groups[1].Value : "best"), options.Container == "original" ? "mkv" : options.Container);
+        return ("merge." + (HeightCap(options.Selector)?.ToString(CultureInfo.InvariantCulture) ?? "best"), options.Container == "original" ? "mkv" : options.Container);
+    }
+
+    /// <summary>The height cap of a selector such as "bv[height&lt;=720]+ba/b[height&lt;=720]", or null without one.</summary>
+    private static int? HeightCap(string selector)
+    {
+        var cap = Regex.Match(selector, @"height<=(\d+)");
+        return cap.Success ? int.Parse(cap.Groups[1].Value, CultureInfo.InvariantCulture) : null;
     }
 
     /// <summary>Waits for the process to end; on cancellation kills it, waits for that, and throws.</summary>
