@@ -20,6 +20,7 @@ internal sealed partial class MainForm : Form
         public string Title { get; } = title;
         public DownloadOptions Options { get; } = options;
         public QueueState State { get; set; } = QueueState.Pending;
+        public string? SavedFile { get; set; }
     }
 
     private readonly WebHandoff? _pendingRequest;
@@ -38,6 +39,7 @@ internal sealed partial class MainForm : Form
     private readonly Panel _browserPanel = new() { Dock = DockStyle.Right, Width = 520, Visible = false };
     private readonly WebView2 _browser = new() { Dock = DockStyle.Fill };
     private readonly ToolStripMenuItem _browserItem = new("Navegador integrado") { CheckOnClick = true };
+    private readonly ToolStripMenuItem _hideNotice = new("Ocultar aviso final") { CheckOnClick = true };
     private readonly List<QueueItem> _items = [];
     private readonly SemaphoreSlim _gate = new(1, 1);
     private bool _paused, _processing;
@@ -84,11 +86,11 @@ internal sealed partial class MainForm : Form
         _menu.Items.AddRange([
             new ToolStripMenuItem("Archivo", null,
                 Item("Abrir carpeta de descargas", () => OpenFolder(_lastFile is null ? DownloadsFolder : Path.GetDirectoryName(_lastFile)!)),
-                Item("Abrir carpeta de última descarga", () => { if (_lastFile is not null) OpenFolder(Path.GetDirectoryName(_lastFile)!); else Log("Aún no hay una descarga terminada."); }),
+                Item("Abrir carpeta de última descarga", () => OpenSavedFolder(_lastFile)),
                 new ToolStripSeparator(),
                 Item("Salir", Close)),
             new ToolStripMenuItem("Editar", null,
-                Item("Pegar enlace", () => _link.Text = Clipboard.GetText().Trim(), Keys.Control | Keys.Shift | Keys.V),
+                Item("Pegar enlace", () => _link.Text = Clipboard.GetText().Trim()),
                 Item("Pausar todo", PauseAll),
                 Item("Continuar todo", ContinueAll),
                 Item("Quitar todos", ClearQueue)),
@@ -98,7 +100,9 @@ internal sealed partial class MainForm : Form
                 Item("Cola", () => _tabs.SelectedIndex = 1),
                 Item("Limpiar enlace", _link.Clear),
                 Item("Limpiar actividad", _activity.Items.Clear),
-                Item("Tema claro u oscuro", ToggleTheme)),
+                Item("Tema claro u oscuro", ToggleTheme),
+                _hideNotice,
+                Item("Maximizar ventana", () => WindowState = FormWindowState.Maximized)),
             new ToolStripMenuItem("Herramientas", null,
                 Item("Preferencias de descarga", EditPreferences)),
             BuildAccountMenu(),
@@ -137,6 +141,7 @@ internal sealed partial class MainForm : Form
         queueButtons.Controls.AddRange([
             QueueButton("Procesar cola", ContinueAll, true), QueueButton("Pausar todo", PauseAll), QueueButton("Continuar todo", ContinueAll),
             QueueButton("Cancelar", CancelActive), QueueButton("Reintentar", RetryFailed),
+            QueueButton("Abrir carpeta", () => OpenSavedFolder(_queue.SelectedIndices.Cast<int>().Select(index => _items[index].SavedFile).FirstOrDefault())),
             QueueButton("Quitar", () => RemoveItems(_queue.SelectedIndices.Cast<int>().Select(index => _items[index]).ToList())),
             QueueButton("Vaciar", ClearQueue)]);
         _tabs.TabPages[1].Controls.Add(_queue);
@@ -186,6 +191,13 @@ internal sealed partial class MainForm : Form
     {
         try { Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or FileNotFoundException) { Log("No se pudo abrir la carpeta: " + ex.Message); }
+    }
+
+    /// <summary>Opens the folder of a saved file, or tells that there is none yet.</summary>
+    private void OpenSavedFolder(string? file)
+    {
+        if (file is not null) OpenFolder(Path.GetDirectoryName(file)!);
+        else Log("Aún no hay una descarga terminada.");
     }
 
     private void ShowHelp()
@@ -317,9 +329,12 @@ internal sealed partial class MainForm : Form
         return null;
     }
 
+    /// <summary>A direct download ends with a notice of where it was saved, unless Ver hides it.</summary>
     private async Task DownloadAsync(string input, WebHandoff? preset)
     {
-        if (await PrepareAsync(input, preset) is { } item) await RunAsync(item);
+        if (await PrepareAsync(input, preset) is { } item && await RunAsync(item) == QueueState.Completed && !_hideNotice.Checked)
+            MessageBox.Show(this, $"Descarga terminada: {item.Title}\n\nGuardado: {(item.Playlist ? Path.GetDirectoryName(item.SavedFile) : item.SavedFile)}",
+                StudioTheme.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private async Task EnqueueAsync(string input)
@@ -361,7 +376,7 @@ internal sealed partial class MainForm : Form
             item.State = process.ExitCode == 0 && files.Count > 0 && files.All(file => File.Exists(file) && new FileInfo(file).Length > 0) ? QueueState.Completed : QueueState.Failed;
             if (item.State == QueueState.Completed)
             {
-                _lastFile = files[^1];
+                _lastFile = item.SavedFile = files[^1];
                 Log($"Guardado: {(item.Playlist ? Path.GetDirectoryName(_lastFile) : _lastFile)}");
             }
             else
@@ -566,7 +581,7 @@ internal sealed partial class MainForm : Form
         string[][] expected = [
             ["Archivo", "Abrir carpeta de descargas", "Abrir carpeta de última descarga", "Salir"],
             ["Editar", "Pegar enlace", "Pausar todo", "Continuar todo", "Quitar todos"],
-            ["Ver", "Navegador integrado", "Actividad", "Cola", "Limpiar enlace", "Limpiar actividad", "Tema claro u oscuro"],
+            ["Ver", "Navegador integrado", "Actividad", "Cola", "Limpiar enlace", "Limpiar actividad", "Tema claro u oscuro", "Ocultar aviso final", "Maximizar ventana"],
             ["Herramientas", "Preferencias de descarga"],
             ["Cuenta", "Iniciar sesión o registrarse", "Mi cuenta", "Cola de la cuenta", "Cerrar sesión"],
             ["Ayuda", "Cómo funciona y guía de opciones", "Acerca de"]];
@@ -578,10 +593,11 @@ internal sealed partial class MainForm : Form
         }
         var help = _menu.Items.OfType<ToolStripMenuItem>().SelectMany(item => item.DropDownItems.OfType<ToolStripMenuItem>()).Single(item => item.Text == "Cómo funciona y guía de opciones");
         if (help.ShortcutKeys != Keys.F1) throw new InvalidOperationException("F1 no abre la guía.");
+        // The panel's own state shows in the layout even while the form is not on screen: the pages make room for it.
         _browserItem.PerformClick();
-        var shown = _browserItem.Checked;
+        var shown = _tabs.Width == ClientSize.Width - _browserPanel.Width;
         _browserItem.PerformClick();
-        if (!shown || _browserItem.Checked) throw new InvalidOperationException("El navegador integrado no se alterna.");
+        if (!shown || _tabs.Width != ClientSize.Width) throw new InvalidOperationException("El navegador integrado no se alterna.");
     }
 
     /// <summary>The title, the pages and the theme: switching repaints with the other palette and back.</summary>

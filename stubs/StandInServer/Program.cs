@@ -2,7 +2,7 @@
 // for the older Windows Forms program, from a local library made by stubs/make-library.sh, and the
 // account service for the main program (AccountService.cs, under /supertubedownloaderx/api/).
 //   GET /watch?v=ID                         the watch page: its <title> line and its swfArgs line
-//   GET /get_video?video_id=ID&t=TOKEN[&fmt=6]  the media bytes, only with a token this server issued
+//   GET /get_video?video_id=ID&t=TOKEN[&fmt=N]  format N's media bytes (5 without fmt), only with a token this server issued
 // Usage: StandInServer.exe PORT LIBRARY
 using System;
 using System.Collections.Generic;
@@ -17,6 +17,7 @@ namespace StandInServer
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        private static readonly Dictionary<string, string> ContentTypes = new Dictionary<string, string> { { "flv", "video/x-flv" }, { "mp4", "video/mp4" }, { "m4a", "audio/mp4" } };
         private readonly string library;
         public int Port { get; }
         public AccountService Accounts { get; } = new AccountService();
@@ -60,9 +61,13 @@ namespace StandInServer
             {
                 string token = Guid.NewGuid().ToString("N");
                 lock (tokens) tokens[token] = id;
+                // Each format with its bit rate, in the library entry's order.
+                var fmtMap = new List<string>();
+                foreach (Dictionary<string, object> item in (System.Collections.ArrayList)info["formats"])
+                    fmtMap.Add(item["format_id"] + "/" + new FileInfo(Path.Combine(library, id, (string)item["file"])).Length * 8 / (int)info["duration"] + "/7/0/0");
                 Send(response, "text/html", Encoding.UTF8.GetBytes(
                     "<html>\n<head>\n<title>YouTube - " + info["title"] + "</title>\n</head>\n<body>\n<script type=\"text/javascript\">\n" +
-                    "var swfArgs = {\"video_id\": \"" + id + "\", \"t\": \"" + token + "\", \"fmt_map\": \"6/720000/7/0/0\", \"BASE_YT_URL\": \"http://127.0.0.1:" + Port + "/\"};\n" +
+                    "var swfArgs = {\"video_id\": \"" + id + "\", \"t\": \"" + token + "\", \"fmt_map\": \"" + string.Join(",", fmtMap) + "\", \"BASE_YT_URL\": \"http://127.0.0.1:" + Port + "/\"};\n" +
                     "</script>\n</body>\n</html>\n"));
                 return;
             }
@@ -70,12 +75,11 @@ namespace StandInServer
             bool valid;
             lock (tokens) valid = tokens.TryGetValue(request.QueryString["t"] ?? "", out issued) && issued == id;
             if (!valid || true.Equals(info["forbidden"])) { response.StatusCode = 403; return; }
-            // fmt=6 asks for the high-quality version; without it the site sends its FLV file.
-            string format = request.QueryString["fmt"] == "6" ? "18" : "5";
+            string format = request.QueryString["fmt"] ?? "5";
             foreach (Dictionary<string, object> item in (System.Collections.ArrayList)info["formats"])
                 if ((string)item["format_id"] == format)
                 {
-                    Send(response, "video/x-flv", File.ReadAllBytes(Path.Combine(library, id, (string)item["file"])));
+                    Send(response, ContentTypes[(string)item["ext"]], File.ReadAllBytes(Path.Combine(library, id, (string)item["file"])));
                     return;
                 }
             response.StatusCode = 404;

@@ -28,11 +28,11 @@ static class Program
         Console.OutputEncoding = new UTF8Encoding(false);
         string url = null;
         string[] valued = { "-f", "-o", "--concurrent-fragments", "--audio-format", "--merge-output-format", "--recode-video", "--print", "--progress-template" };
-        string[] flags = { "-J", "--dump-single-json", "--flat-playlist", "--yes-playlist", "--no-playlist", "-x", "--extract-audio", "--newline", "--no-simulate", "--force-overwrites", "--version" };
+        string[] flags = { "-J", "--flat-playlist", "--yes-playlist", "--no-playlist", "--extract-audio", "--newline", "--no-simulate", "--force-overwrites", "--version" };
         for (int i = 0; i < args.Length; i++)
         {
             if (valued.Contains(args[i]) && i + 1 < args.Length) Options[args[i]] = args[++i];
-            else if (flags.Contains(args[i])) Flags.Add(args[i] == "--dump-single-json" ? "-J" : args[i] == "-x" ? "--extract-audio" : args[i]);
+            else if (flags.Contains(args[i])) Flags.Add(args[i]);
             else if (args[i].StartsWith("-")) return Fail("yt-dlp: error: no such option: " + args[i], 2);
             else url = args[i];
         }
@@ -64,14 +64,10 @@ static class Program
             if (playlist)
                 result = new Dictionary<string, object> {
                     { "_type", "playlist" }, { "id", playlistInfo["id"] }, { "title", playlistInfo["title"] }, { "playlist_count", videos.Count },
-                    { "entries", Flags.Contains("--flat-playlist")
-                        ? videos.Select(v => (object)new Dictionary<string, object> { { "_type", "url" }, { "id", v["id"] }, { "title", v["title"] }, { "url", "https://www.youtube.com/watch?v=" + v["id"] } }).ToList()
-                        : videos.Cast<object>().ToList() } };
+                    { "entries", videos.Select(v => (object)new Dictionary<string, object> { { "_type", "url" }, { "id", v["id"] }, { "title", v["title"] }, { "url", "https://www.youtube.com/watch?v=" + v["id"] } }).ToList() } };
             Console.WriteLine(Json.Serialize(result));
             return 0;
         }
-        // --print alone only simulates, as in yt-dlp.
-        if (Options.ContainsKey("--print") && !Flags.Contains("--no-simulate")) return 0;
         for (int i = 0; i < videos.Count; i++)
         {
             int code;
@@ -112,19 +108,18 @@ static class Program
             var chosen = new List<Dictionary<string, object>>();
             foreach (string piece in alternative.Split('+'))
             {
-                Match m = Regex.Match(piece, @"^([^\[]+)((?:\[[a-z_]+(?:<=|>=|<|>|=)\d+\])*)$");
+                Match m = Regex.Match(piece, @"^([^\[]+)((?:\[height<=\d+\])*)$");
                 if (!m.Success) break;
                 IEnumerable<Dictionary<string, object>> candidates = Formats(info);
                 string name = m.Groups[1].Value;
-                if (name == "b" || name == "best") candidates = candidates.Where(f => Has(f, "vcodec") && Has(f, "acodec"));
-                else if (name == "bv" || name == "bestvideo") candidates = candidates.Where(f => Has(f, "vcodec") && !Has(f, "acodec"));
-                else if (name == "ba" || name == "bestaudio") candidates = candidates.Where(f => Has(f, "acodec") && !Has(f, "vcodec"));
+                if (name == "b") candidates = candidates.Where(f => Has(f, "vcodec") && Has(f, "acodec"));
+                else if (name == "bv") candidates = candidates.Where(f => Has(f, "vcodec") && !Has(f, "acodec"));
+                else if (name == "ba") candidates = candidates.Where(f => Has(f, "acodec") && !Has(f, "vcodec"));
                 else candidates = candidates.Where(f => (string)f["format_id"] == name);
-                foreach (Match filter in Regex.Matches(m.Groups[2].Value, @"\[([a-z_]+)(<=|>=|<|>|=)(\d+)\]"))
+                foreach (Match filter in Regex.Matches(m.Groups[2].Value, @"\[height<=(\d+)\]"))
                 {
-                    int limit = int.Parse(filter.Groups[3].Value, CultureInfo.InvariantCulture);
-                    string op = filter.Groups[2].Value;
-                    candidates = candidates.Where(f => op == "<=" ? Height(f) <= limit : op == ">=" ? Height(f) >= limit : op == "<" ? Height(f) < limit : op == ">" ? Height(f) > limit : Height(f) == limit);
+                    int limit = int.Parse(filter.Groups[1].Value, CultureInfo.InvariantCulture);
+                    candidates = candidates.Where(f => Height(f) <= limit);
                 }
                 var best = candidates.OrderByDescending(Height).ThenByDescending(f => new FileInfo(Path.Combine(library, (string)info["id"], (string)f["file"])).Length).FirstOrDefault();
                 if (best == null) break;
@@ -138,8 +133,7 @@ static class Program
     static int Download(Dictionary<string, object> info, int? index, int count, Dictionary<string, object> playlistInfo)
     {
         string id = (string)info["id"];
-        string selector;
-        var formats = Select(info, Options.TryGetValue("-f", out selector) ? selector : "bv+ba/b");
+        var formats = Select(info, Options["-f"]);
         if (formats == null) return Fail("ERROR: [youtube] " + id + ": Requested format is not available. Use --list-formats for a list of available formats");
         if (true.Equals(info["forbidden"])) return Fail("ERROR: unable to download video data: HTTP Error 403: Forbidden");
 
@@ -155,11 +149,9 @@ static class Program
         {
             fields["playlist_index"] = index.Value.ToString(new string('0', count.ToString(CultureInfo.InvariantCulture).Length), CultureInfo.InvariantCulture);
             fields["playlist_count"] = fields["n_entries"] = count;
-            fields["playlist_title"] = fields["playlist"] = playlistInfo["title"];
-            fields["playlist_id"] = playlistInfo["id"];
+            fields["playlist"] = playlistInfo["title"];
         }
-        string template;
-        string output = Fill(Options.TryGetValue("-o", out template) ? template : "%(title)s [%(id)s].%(ext)s", key => fields.ContainsKey(key) ? fields[key] : null);
+        string output = Fill(Options["-o"], key => fields.ContainsKey(key) ? fields[key] : null);
         string directory = Path.GetDirectoryName(Path.GetFullPath(output));
         Directory.CreateDirectory(directory);
         string stem = Path.Combine(directory, Path.GetFileNameWithoutExtension(output));
@@ -179,10 +171,9 @@ static class Program
             FFmpeg("-i \"" + parts[0] + "\" -i \"" + parts[1] + "\" -map 0:v:0 -map 1:a:0 -c copy \"" + final + "\"");
             foreach (string part in parts) File.Delete(part);
         }
-        string audioFormat;
         if (Flags.Contains("--extract-audio"))
         {
-            string target = Options.TryGetValue("--audio-format", out audioFormat) && audioFormat != "best" ? audioFormat : "m4a";
+            string target = Options["--audio-format"];
             string codec = new Dictionary<string, string> { { "mp3", "-c:a libmp3lame -q:a 4" }, { "m4a", "-c:a aac" }, { "opus", "-c:a libopus" }, { "wav", "" }, { "flac", "-c:a flac" } }[target];
             final = Convert(final, stem + "." + target, "-vn " + codec, "[ExtractAudio] Destination: ");
         }
@@ -199,7 +190,7 @@ static class Program
         Console.WriteLine(message + target);
         if (source == target) return target; // already in the target format
         FFmpeg("-i \"" + source + "\" " + arguments + " \"" + target + "\"");
-        if (source != target) File.Delete(source);
+        File.Delete(source);
         return target;
     }
 
@@ -217,8 +208,7 @@ static class Program
     static void Transfer(string source, string destination, Dictionary<string, object> fields)
     {
         byte[] bytes = File.ReadAllBytes(source);
-        string template;
-        Options.TryGetValue("--progress-template", out template);
+        string template = Regex.Replace(Options["--progress-template"], "^download:", "");
         var clock = Stopwatch.StartNew();
         using (var output = File.Create(destination))
             for (int done = 0, step = Math.Max(1, bytes.Length / 20); done < bytes.Length;)
@@ -231,12 +221,9 @@ static class Program
                 var progress = new Dictionary<string, object> {
                     { "downloaded_bytes", done }, { "total_bytes", bytes.Length }, { "status", done == bytes.Length ? "finished" : "downloading" },
                     { "speed", Math.Round(speed) }, { "eta", (int)Math.Ceiling((bytes.Length - done) / speed) } };
-                if (template == null)
-                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[download] {0,5:0.0}% of {1} bytes", done * 100.0 / bytes.Length, bytes.Length));
-                else
-                    Console.WriteLine(Fill(Regex.Replace(template, "^download:", ""), key =>
-                        key.StartsWith("progress.") ? (progress.ContainsKey(key.Substring(9)) ? progress[key.Substring(9)] : null)
-                        : key.StartsWith("info.") && fields.ContainsKey(key.Substring(5)) ? fields[key.Substring(5)] : null));
+                Console.WriteLine(Fill(template, key =>
+                    key.StartsWith("progress.") ? (progress.ContainsKey(key.Substring(9)) ? progress[key.Substring(9)] : null)
+                    : key.StartsWith("info.") && fields.ContainsKey(key.Substring(5)) ? fields[key.Substring(5)] : null));
             }
     }
 

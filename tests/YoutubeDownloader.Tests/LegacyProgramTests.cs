@@ -49,8 +49,8 @@ public class LegacyProgramTests
         Assert.Null(RegControl.readValue("SerialCode"));
         var files = Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(name => name).ToArray();
         Assert.Equal(new[] { "Clip de prueba dos.FLV", "Clip de prueba uno.FLV" }, files);
-        // HQ is on, so the site's high-quality file is what arrives.
-        Assert.Equal(File.ReadAllBytes(Path.Combine(TestLibrary.Directory, "MtN1YnoL46Q", "18.mp4")), File.ReadAllBytes(Path.Combine(output, "Clip de prueba uno.FLV")));
+        // HQ is on, so the site's high-quality FLV (format 6) is what arrives.
+        Assert.Equal(File.ReadAllBytes(Path.Combine(TestLibrary.Directory, "MtN1YnoL46Q", "6.flv")), File.ReadAllBytes(Path.Combine(output, "Clip de prueba uno.FLV")));
     }
 
     [Fact]

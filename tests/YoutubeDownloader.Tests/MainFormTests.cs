@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace YoutubeDownloader.Tests;
@@ -7,13 +8,17 @@ public class MainFormTests
 {
     private readonly string _output = TestLibrary.TempDirectory();
     private readonly List<(string Title, string Extension, bool Playlist)> _asked = [];
+    private readonly List<string> _notices = [];
 
     public MainFormTests() => Environment.SetEnvironmentVariable("YTDLP_STANDIN_LIBRARY", TestLibrary.Directory);
 
     private static List<string> Activity(MainForm form) => UiThread.Field<ListBox>(form, "_activity").Items.Cast<string>().ToList();
 
-    /// <summary>Shows the form, answers the options dialog (after <paramref name="choose"/>) and runs <paramref name="step"/> until it is done;
-    /// a failure carries the activity log.</summary>
+    private static ToolStripMenuItem MenuItem(MainForm form, string menu, string name) =>
+        UiThread.Field<MenuStrip>(form, "_menu").Items.OfType<ToolStripMenuItem>().Single(item => item.Text == menu).DropDownItems.OfType<ToolStripMenuItem>().Single(item => item.Text == name);
+
+    /// <summary>Shows the form, answers the options dialog (after <paramref name="choose"/>), notes and closes the final notice
+    /// (Mono's message box) and runs <paramref name="step"/> until it is done; a failure carries the activity log.</summary>
     private void Run(Func<MainForm> create, Func<MainForm, bool> step, Action<MediaOptionsDialog>? choose = null)
     {
         var activity = new List<string>();
@@ -36,6 +41,12 @@ public class MainFormTests
                     ((Button)dialog.AcceptButton).PerformClick();
                     return false;
                 }
+                if (Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.GetType().Name == "MessageBoxForm") is { } notice)
+                {
+                    _notices.Add(UiThread.Field<string>(notice, "msgbox_text"));
+                    notice.Close();
+                    return false;
+                }
                 activity = Activity((MainForm)form);
                 return form.Visible && step((MainForm)form);
             }, 120);
@@ -53,21 +64,24 @@ public class MainFormTests
     }
 
     [Fact]
-    public void LinkBox_DownloadsTheVideoIntoTheChosenFile()
+    public void LinkBox_DownloadsTheVideoIntoTheChosenFile_WithAFinalNoticeThatVerHides()
     {
-        var started = false;
+        var started = 0;
         Run(() => new MainForm(), form =>
         {
-            if (!started)
+            var saved = Activity(form).Count(line => line.Contains("Guardado:"));
+            if (started == 0 || (started == 1 && saved == 1 && _notices.Count == 1))
             {
-                started = true;
+                if (started++ == 1) MenuItem(form, "Ver", "Ocultar aviso final").PerformClick();
                 UiThread.Field<TextBox>(form, "_link").Text = "https://youtu.be/MtN1YnoL46Q";
                 UiThread.Field<StudioButton>(form, "_download").PerformClick();
             }
-            return Activity(form).Any(line => line.Contains("Guardado:"));
+            return saved == 2;
         }, dialog => UiThread.Field<RadioButton>(dialog, "_video").Checked = true);
-        Assert.Equal(("Clip de prueba uno", "mp4", false), _asked.Single());
-        Assert.Equal("h264 aac", Streams(Path.Combine(_output, "Clip de prueba uno.mp4")));
+        var file = Path.Combine(_output, "Clip de prueba uno.mp4");
+        Assert.Equal([("Clip de prueba uno", "mp4", false), ("Clip de prueba uno", "mp4", false)], _asked);
+        Assert.Equal("h264 aac", Streams(file));
+        Assert.Contains("Guardado: " + file, _notices.Single());
     }
 
     [Fact]
@@ -81,6 +95,14 @@ public class MainFormTests
             string State(int row) => queue.Items[row].SubItems[1].Text;
             Button QueueButton(string text) =>
                 UiThread.Field<StudioTabs>(form, "_tabs").TabPages[1].Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == text);
+            // "Abrir carpeta" on a row: with no saved file it logs that there is none yet.
+            int OpenFolder(int row)
+            {
+                queue.SelectedIndices.Clear();
+                queue.SelectedIndices.Add(row);
+                QueueButton("Abrir carpeta").PerformClick();
+                return Activity(form).Count(line => line.Contains("Aún no hay una descarga terminada."));
+            }
             switch (stage)
             {
                 case 0: link.Text = "https://youtu.be/ZLKZKmdZEjM"; UiThread.Field<StudioButton>(form, "_enqueue").PerformClick(); stage++; return false;
@@ -93,10 +115,19 @@ public class MainFormTests
                     QueueButton("Procesar cola").PerformClick();
                     stage++;
                     return false;
-                case 5: return State(0) == "Completado" && State(1) == "Completado";
+                case 5 when State(0) == "Completado" && State(1) == "Completado":
+                    link.Text = "https://youtu.be/MtN1YnoL46Q";
+                    UiThread.Field<StudioButton>(form, "_enqueue").PerformClick();
+                    stage++;
+                    return false;
+                case 6 when queue.Items.Count == 3:
+                    Assert.Equal(1, OpenFolder(2));
+                    Assert.Equal(1, OpenFolder(0));
+                    return true;
                 default: return false;
             }
         }, dialog => Audio(dialog, "mp3"));
+        Assert.Empty(_notices);
         Assert.Equal("mp3", Streams(Path.Combine(_output, "Clip de prueba dos.mp3")));
         Assert.Equal("mp3", Streams(Path.Combine(_output, "Clip de prueba uno.mp3")));
     }
@@ -105,7 +136,7 @@ public class MainFormTests
     public void WebLink_StartsItsDownloadOnceShown()
     {
         WebHandoff.TryParse("supertubedownloaderx://download/?url=https%3A%2F%2Fyoutu.be%2FZLKZKmdZEjM&media=audio&format=m4a", out var request);
-        Run(() => new MainForm(request), form => Activity(form).Any(line => line.Contains("Guardado:")));
+        Run(() => new MainForm(request), form => _notices.Count > 0);
         Assert.Equal("aac", Streams(Path.Combine(_output, "Clip de prueba dos.m4a")));
     }
 
@@ -113,7 +144,7 @@ public class MainFormTests
     public void Playlist_DownloadsEveryVideoIntoItsSubfolder()
     {
         WebHandoff.TryParse("supertubedownloaderx://download/?url=" + Uri.EscapeDataString("https://www.youtube.com/playlist?list=PLstandin0001") + "&playlist=1", out var request);
-        Run(() => new MainForm(request), form => Activity(form).Any(line => line.Contains("Guardado:")));
+        Run(() => new MainForm(request), form => _notices.Count > 0);
         Assert.Equal(("Lista de prueba", "mp4", true), _asked.Single());
         Assert.Equal(new[] { "1 - Clip de prueba uno.mp4", "2 - Clip de prueba dos.mp4" },
             Directory.GetFiles(Path.Combine(_output, "Lista de prueba")).Select(Path.GetFileName).OrderBy(name => name));
@@ -138,8 +169,7 @@ public class MainFormTests
                 if (!opened)
                 {
                     opened = true;
-                    var tools = UiThread.Field<MenuStrip>(form, "_menu").Items.OfType<ToolStripMenuItem>().Single(item => item.Text == "Herramientas");
-                    form.BeginInvoke(new Action(tools.DropDownItems[0].PerformClick));
+                    form.BeginInvoke(new Action(MenuItem(form, "Herramientas", "Preferencias de descarga").PerformClick));
                 }
                 return Activity(form).Any(line => line.Contains("Preferencias de descarga guardadas"));
             }, dialog =>
@@ -151,6 +181,48 @@ public class MainFormTests
             Assert.Null(warning);
         }
         finally { File.Delete(Path.Combine(Path.GetDirectoryName(BundledRuntime.ToolPath)!, "..", "preferences.json")); }
+    }
+
+    [Fact]
+    public void HelpItem_OpensTheGuideWhoseChaptersShowTheirCards()
+    {
+        var chapters = (HelpChapter[])typeof(HelpGuideForm).GetField("Chapters", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        List<HelpTip[]> shown = [];
+        var opened = false;
+        Run(() => new MainForm(), form =>
+        {
+            if (Application.OpenForms.OfType<HelpGuideForm>().FirstOrDefault() is { } guide)
+            {
+                foreach (var chapter in UiThread.Field<List<HelpNavButton>>(guide, "_navButtons"))
+                {
+                    chapter.PerformClick();
+                    shown.Add(UiThread.Field<FlowLayoutPanel>(guide, "_page").Controls.OfType<HelpFactCard>().Select(card => UiThread.Field<HelpTip>(card, "_tip")).ToArray());
+                }
+                guide.Close();
+            }
+            // The modal guide is opened outside the tick, so the timer keeps ticking under it.
+            else if (!opened) form.BeginInvoke(new Action(MenuItem(form, "Ayuda", "Cómo funciona y guía de opciones").PerformClick));
+            opened = true;
+            return shown.Count > 0 && !Application.OpenForms.OfType<HelpGuideForm>().Any();
+        });
+        Assert.Equal(chapters.Select(chapter => chapter.Tips), shown);
+    }
+
+    [Fact]
+    public void VerMenu_ShowsTheBrowserWhoseAddressGoesToTheLinkBox_AndMaximizes()
+    {
+        Run(() => new MainForm(), form =>
+        {
+            MenuItem(form, "Ver", "Navegador integrado").PerformClick();
+            var panel = UiThread.Field<Panel>(form, "_browserPanel");
+            Assert.True(panel.Visible);
+            UiThread.Field<Microsoft.Web.WebView2.WinForms.WebView2>(form, "_browser").Source = new Uri("https://www.youtube.com/watch?v=ZLKZKmdZEjM");
+            panel.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Usar URL").PerformClick();
+            Assert.Equal("https://www.youtube.com/watch?v=ZLKZKmdZEjM", UiThread.Field<TextBox>(form, "_link").Text);
+            MenuItem(form, "Ver", "Maximizar ventana").PerformClick();
+            Assert.Equal(FormWindowState.Maximized, form.WindowState);
+            return true;
+        });
     }
 
     [Fact]

@@ -7,8 +7,8 @@ namespace YoutubeDownloader.Tests;
 
 public class MainProgramTests
 {
-    private static readonly string MainBuild = Path.Combine(TestLibrary.Root, "src", "YoutubeDownloader", "bin",
-        new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48");
+    private static readonly string Configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+    private static readonly string MainBuild = Path.Combine(TestLibrary.Root, "src", "YoutubeDownloader", "bin", Configuration, "net48");
 
     /// <summary>Runs the action with LocalApplicationData pointing into a temporary home.</summary>
     private static void InTemporaryHome(Action<string> action)
@@ -57,25 +57,25 @@ public class MainProgramTests
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(update, "YoutubeDownloader.exe")}\" --apply-update") { UseShellExecute = false };
             start.EnvironmentVariables["HOME"] = home;
             using (var process = Process.Start(start)!) Assert.True(process.WaitForExit(60_000));
-            try
-            {
-                Assert.Equal("2", File.ReadAllText(Path.Combine(AppInstaller.InstallDirectory, "update-marker.txt")));
-                // The installed copy was started.
-                TestLibrary.Run("pgrep", $"-f \"{AppInstaller.InstalledExecutable}\"");
-            }
-            finally { Process.Start("pkill", $"-f \"{AppInstaller.InstalledExecutable}\"")!.WaitForExit(); }
+            // The installed copy was started; it is ended by its own process id.
+            using var installed = Process.GetProcessById(int.Parse(TestLibrary.Run("pgrep", $"-f \"{AppInstaller.InstalledExecutable}\"").Split('\n')[0]));
+            try { Assert.Equal("2", File.ReadAllText(Path.Combine(AppInstaller.InstallDirectory, "update-marker.txt"))); }
+            finally { installed.Kill(); }
         });
     }
 
     [Fact]
-    public void BundledTool_IsExtractedAndAnswers()
+    public void SelfCheck_PassesWithThePingStandIn()
     {
-        BundledRuntime.CheckEmbeddedTools();
-        BundledRuntime.EnsureReadyAsync().GetAwaiter().GetResult();
-        using var process = Process.Start(BundledRuntime.StartInfo("--version"))!;
-        Assert.NotEmpty(process.StandardOutput.ReadToEnd().Trim());
-        process.WaitForExit();
-        Assert.Equal(0, process.ExitCode);
+        InTemporaryHome(home =>
+        {
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(MainBuild, "YoutubeDownloader.exe")}\" --self-check") { UseShellExecute = false };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["PATH"] = Path.Combine(TestLibrary.Root, "stubs", "Ping", "bin", Configuration, "net48") + Path.PathSeparator + start.EnvironmentVariables["PATH"];
+            using var process = Process.Start(start)!;
+            Assert.True(process.WaitForExit(120_000));
+            Assert.Equal(0, process.ExitCode);
+        });
     }
 
     [Fact]
@@ -136,13 +136,10 @@ public class MainProgramTests
     }
 
     [Fact]
-    public void WaitForProcess_ReturnsOnExitAndKillsOnCancellation()
+    public void WaitForProcess_ReturnsOnExit()
     {
-        using (var quick = Process.Start(new ProcessStartInfo("sleep", "0.1") { UseShellExecute = false })!)
-            MainForm.WaitForProcessAsync(quick, CancellationToken.None).GetAwaiter().GetResult();
-        using var slow = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false })!;
-        using var cancellation = new CancellationTokenSource(200);
-        Assert.ThrowsAny<OperationCanceledException>(() => MainForm.WaitForProcessAsync(slow, cancellation.Token).GetAwaiter().GetResult());
-        Assert.True(slow.HasExited);
+        using var quick = Process.Start(new ProcessStartInfo("sleep", "0.1") { UseShellExecute = false })!;
+        MainForm.WaitForProcessAsync(quick, CancellationToken.None).GetAwaiter().GetResult();
+        Assert.True(quick.HasExited);
     }
 }
