@@ -575,7 +575,7 @@ internal sealed partial class MainForm : Form
         if (_items.Count != 0 || _queue.Items.Count != 0) throw new InvalidOperationException("No se quitó el elemento de la cola.");
     }
 
-    /// <summary>Every menu of the help's chapter 05 is there, F1 opens the guide and the browser item toggles.</summary>
+    /// <summary>Every menu of the help's chapter 05 is there, F1 opens the guide and the browser item shows and hides its panel.</summary>
     internal void CheckMenus()
     {
         string[][] expected = [
@@ -593,7 +593,7 @@ internal sealed partial class MainForm : Form
         }
         var help = _menu.Items.OfType<ToolStripMenuItem>().SelectMany(item => item.DropDownItems.OfType<ToolStripMenuItem>()).Single(item => item.Text == "Cómo funciona y guía de opciones");
         if (help.ShortcutKeys != Keys.F1) throw new InvalidOperationException("F1 no abre la guía.");
-        // The panel's own state shows in the layout even while the form is not on screen: the pages make room for it.
+        // Off screen the panel's Visible reads false; its own state shows in the layout, where the pages make room for it.
         _browserItem.PerformClick();
         var shown = _tabs.Width == ClientSize.Width - _browserPanel.Width;
         _browserItem.PerformClick();

@@ -220,7 +220,8 @@ public class MainFormTests
             panel.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Usar URL").PerformClick();
             Assert.Equal("https://www.youtube.com/watch?v=ZLKZKmdZEjM", UiThread.Field<TextBox>(form, "_link").Text);
             MenuItem(form, "Ver", "Maximizar ventana").PerformClick();
-            Assert.Equal(FormWindowState.Maximized, form.WindowState);
+            // Mono keeps the requested state in Form's window_state; WindowState asks the window manager, which Xvfb lacks.
+            Assert.Equal(FormWindowState.Maximized, typeof(Form).GetField("window_state", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form));
             return true;
         });
     }
