@@ -21,6 +21,8 @@ internal sealed partial class MainForm : Form
         public DownloadOptions Options { get; } = options;
         public QueueState State { get; set; } = QueueState.Pending;
         public string? SavedFile { get; set; }
+        /// <summary>What the activity and the final notice name as saved: the file, or a playlist's folder.</summary>
+        public string? Saved => Playlist ? Path.GetDirectoryName(SavedFile) : SavedFile;
     }
 
     private readonly WebHandoff? _pendingRequest;
@@ -333,7 +335,7 @@ internal sealed partial class MainForm : Form
     private async Task DownloadAsync(string input, WebHandoff? preset)
     {
         if (await PrepareAsync(input, preset) is { } item && await RunAsync(item) == QueueState.Completed && !_hideNotice.Checked)
-            MessageBox.Show(this, $"Descarga terminada: {item.Title}\n\nGuardado: {(item.Playlist ? Path.GetDirectoryName(item.SavedFile) : item.SavedFile)}",
+            MessageBox.Show(this, $"Descarga terminada: {item.Title}\n\nGuardado: {item.Saved}",
                 StudioTheme.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
@@ -377,7 +379,7 @@ internal sealed partial class MainForm : Form
             if (item.State == QueueState.Completed)
             {
                 _lastFile = item.SavedFile = files[^1];
-                Log($"Guardado: {(item.Playlist ? Path.GetDirectoryName(_lastFile) : _lastFile)}");
+                Log("Guardado: " + item.Saved);
             }
             else
             {
