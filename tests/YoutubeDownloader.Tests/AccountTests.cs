@@ -30,7 +30,8 @@ public sealed class AccountTests : IDisposable
                 ((Button)prompt.AcceptButton).PerformClick();
                 return false;
             }
-            running ??= flow((MainForm)form);
+            // Started after the tick: a prompt shown at once would hold the tick, and the timer does not tick again under its own tick.
+            running ??= Task.Factory.StartNew(() => flow((MainForm)form), CancellationToken.None, TaskCreationOptions.None, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
             return running.IsCompleted;
         }, 120);
         running!.GetAwaiter().GetResult();

@@ -68,18 +68,31 @@ internal static class UiThread
     private static Control Start()
     {
         Control? control = null;
+        Exception? failure = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            control = new Control();
-            control.CreateControl();
+            // A first control that fails (no display, say) is thrown on the waiting thread, not left to end this one.
+            try
+            {
+                control = new Control();
+                control.CreateControl();
+            }
+            catch (Exception ex) { failure = ex; }
             ready.Set();
-            // Application.Exit ends a loop; the next test gets a new one.
-            while (true) Application.Run();
+            // Application.Exit ends a loop; the next test gets a new one. Mono's Application.Run leaves a plain
+            // SynchronizationContext behind when its loop ends, so each loop gets Windows Forms' one back, or awaits
+            // begun on this thread would go on on pool threads, off the UI thread.
+            while (failure is null)
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Application.Run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+        if (failure is not null) throw new InvalidOperationException("The UI thread could not start.", failure);
         return control!;
     }
 
