@@ -65,8 +65,16 @@ internal static class UiThread
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Initialize() => Marshal.GetHashCode();
 
+    /// <summary>
+    /// Mono's Windows Forms opens the display, closes it and opens it again. An X server left without a client resets
+    /// and refuses connections while it does, so the run first holds a connection of its own.
+    /// </summary>
+    [System.Runtime.InteropServices.DllImport("libX11")]
+    private static extern IntPtr XOpenDisplay(IntPtr name);
+
     private static Control Start()
     {
+        XOpenDisplay(IntPtr.Zero);
         Control? control = null;
         Exception? failure = null;
         using var ready = new ManualResetEventSlim();
