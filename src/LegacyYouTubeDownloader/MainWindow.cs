@@ -87,9 +87,9 @@ namespace YouTubeDownloader
                         ListViewItem matchingLVI = null;
                         // Waits until transCount is free, then holds it while scanning so that
                         // processInput cannot add rows mid-scan.
-                        while (transCount++ > 0)
+                        while (Interlocked.Increment(ref transCount) > 1)
                         {
-                            transCount--;
+                            Interlocked.Decrement(ref transCount);
                             System.Threading.Thread.Sleep(50);
                         }
                         foreach (ListViewItem lvi in this.listView1.Items)
@@ -102,11 +102,16 @@ namespace YouTubeDownloader
                                 break;
                             }
                         }
-                        transCount--;
+                        Interlocked.Decrement(ref transCount);
 
                         // The worker and row travel with the job so that progress reaches the
                         // right row. With no matching row, lvi is null and DoWork downloads
-                        // nothing.
+                        // nothing. A download that throws marks its row with the error.
+                        downloadWorker.RunWorkerCompleted += delegate(object s, System.ComponentModel.RunWorkerCompletedEventArgs ce)
+                        {
+                            if (ce.Error != null && matchingLVI != null)
+                                matchingLVI.SubItems[2].Text = "Failed: " + ce.Error.Message;
+                        };
                         downloadWorker.RunWorkerAsync(new WorkerHashPair(downloadWorker, matchingLVI, hash));
 
                     }
@@ -166,9 +171,12 @@ namespace YouTubeDownloader
                             totalWritten = totalWritten + read;
                             writer.Write(buffer, 0, read);
 
-                            worker.ReportProgress((int)(((float)totalWritten /
+                            // Without a content length the share is unknown, so 0 stands until the end.
+                            worker.ReportProgress(httpResp.ContentLength < 1 ? 0 : (int)(((float)totalWritten /
         (float)totalDownloadSize) * 100), pair);
                         }
+                        if (httpResp.ContentLength < 1)
+                            worker.ReportProgress(100, pair);
                         writer.Flush();
                         writer.Close();
                     }
@@ -286,9 +294,9 @@ namespace YouTubeDownloader
         /// </summary>
         private void processInput()
         {
-            while (transCount++ > 0)
+            while (Interlocked.Increment(ref transCount) > 1)
             {
-                transCount--;
+                Interlocked.Decrement(ref transCount);
                 System.Threading.Thread.Sleep(50);
             }
             string urls = tbInputURLs.Text;
@@ -325,7 +333,7 @@ namespace YouTubeDownloader
 
             }
             tbInputURLs.Clear();
-            transCount--;
+            Interlocked.Decrement(ref transCount);
         }
 
         /// <summary>

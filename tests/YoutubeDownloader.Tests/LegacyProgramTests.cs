@@ -34,12 +34,13 @@ public class LegacyProgramTests
             if (!added)
             {
                 added = true;
-                UiThread.Field<TextBox>(form, "tbInputURLs").Text = $"http://127.0.0.1:{site.Port}/watch?v=MtN1YnoL46Q\r\nnot a link\r\nhttp://127.0.0.1:{site.Port}/watch?v=ZLKZKmdZEjM\r\n";
+                UiThread.Field<TextBox>(form, "tbInputURLs").Text = $"http://127.0.0.1:{site.Port}/watch?v=MtN1YnoL46Q\r\nnot a link\r\nhttp://127.0.0.1:{site.Port}/watch?v=ZLKZKmdZEjM\r\nhttp://127.0.0.1:{site.Port}/watch?v=dQw4w9WgXcQ\r\n";
                 UiThread.Field<Button>(form, "btAddURLs").PerformClick();
                 return false;
             }
             var rows = UiThread.Field<ListView>(form, "listView1").Items.Cast<ListViewItem>().ToList();
-            if (rows.Count != 2 || rows.Any(row => row.SubItems[2].Text != "Completed")) return false;
+            // The site refuses the third clip with a 403, which its row reports.
+            if (rows.Count != 3 || rows.Count(row => row.SubItems[2].Text == "Completed") != 2 || rows[2].SubItems[2].Text != "Failed: The remote server returned an error: (403) Forbidden.") return false;
             // The modal About box is opened outside the tick, so the timer keeps ticking under it.
             if (!about) { form.BeginInvoke(new Action(UiThread.Field<ToolStripMenuItem>(form, "aboutToolStripMenuItem").PerformClick)); return false; }
             UiThread.Field<ToolStripMenuItem>(form, "exitToolStripMenuItem").PerformClick();
