@@ -32,7 +32,7 @@ internal sealed record DownloadPreferences(bool Enabled = false, bool Audio = fa
         {
             Enabled = false,
             MaxHeight = Math.Clamp(MaxHeight, 0, 8640),
-            Fragments = new[] { 1, 4, 8 }.Contains(Fragments) ? Fragments : 4,
+            Fragments = Fragments is >= 1 and <= 8 ? Fragments : 4,
             Container = (Audio
                 ? new[] { "original", "mp3", "m4a", "opus", "wav", "flac" }
                 : new[] { "original", "mp4", "mkv", "webm" }).Contains(Container) ? Container : "original",

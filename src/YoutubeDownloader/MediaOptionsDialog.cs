@@ -49,7 +49,7 @@ internal sealed class MediaOptionsDialog : Form
                 var videoOnly = format.TryGetProperty("acodec", out var a) && a.ToString() == "none";
                 _quality.Items.Add(new Quality($"{h}p · {vcodec} · {id}{(videoOnly ? "" : " (con audio)")}", videoOnly ? $"{id}+ba" : id.ToString()));
             }
-        _fragments.Items.AddRange([1, 4, 8]);
+        _fragments.Items.AddRange([1, 2, 3, 4, 5, 6, 7, 8]);
 
         var selected = saved.Options();
         _audio.Checked = selected.Audio;
