@@ -27,7 +27,7 @@ namespace YoutubeDownloaderWPF {
 				try {
 					var client = new WebClient();
 						
-					var updateManifest = client.DownloadString("http://update.downloader-site.example/update.txt");
+					var updateManifest = client.DownloadString("https://update.downloader-site.example/update.txt");
 					var updateManifestParts = updateManifest.Split(
 						new[] { '\r', '\n' },
 						StringSplitOptions.RemoveEmptyEntries
@@ -38,23 +38,28 @@ namespace YoutubeDownloaderWPF {
 					var appVersion = Assembly.GetExecutingAssembly().GetName().Version;
 					if (updateVersion <= appVersion)
 						return;
+					// The update is run as it arrives, so it is taken over HTTPS only.
+					if (new Uri(updateUrl).Scheme != Uri.UriSchemeHttps)
+						return;
 					
 					client.DownloadFile(updateUrl, "update.zip");
 						
-					var testProcess = Process.Start(new ProcessStartInfo("unzip", "-t update.zip") {
+					using (var testProcess = Process.Start(new ProcessStartInfo("unzip", "-t update.zip") {
 						CreateNoWindow = true,
 						WindowStyle = ProcessWindowStyle.Hidden
-					});
-					testProcess.WaitForExit();
-					if (testProcess.ExitCode != 0)
-						return;
+					})) {
+						testProcess.WaitForExit();
+						if (testProcess.ExitCode != 0)
+							return;
+					}
 						
 					Process.Start(new ProcessStartInfo("update.cmd") {
 						CreateNoWindow = true,
 						WindowStyle = ProcessWindowStyle.Hidden
 					});
 						
-					Application.Current.Shutdown();
+					// Shutdown belongs to the UI thread, not to this pool thread.
+					Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
 				}
 				catch {
 				}

@@ -9,7 +9,7 @@ namespace YoutubeDownloaderWPF {
 		int progress;
 		string stateImageSource;
 		Visibility cancelButtonVisibility;
-		Visibility openButtonVisibility;
+		Visibility openButtonVisibility = Visibility.Hidden;
 
 		public YoutubeVideo Video { get; set; }
 

@@ -52,13 +52,16 @@ namespace YoutubeDownloaderWPF
 				return;
 			if (!url.ToLower().Contains("youtube.com/watch?v="))
 				return;
-			lastUrl = url;
 			urlLabel.Content = url;
 
 			// 如果 videoInfoClient 中还存在内容的时候
 			// if the videoInfoClient still have the memory data
-			if (videoInfoClient.IsBusy)
+			// a cancelled client stays busy until its completion arrives, so the new request takes a new client
+			if (videoInfoClient.IsBusy) {
 				videoInfoClient.CancelAsync();
+				videoInfoClient = new WebClient();
+				videoInfoClient.DownloadStringCompleted += videoInfoClient_DownloadStringCompleted;
+			}
 
 			try
 			{
@@ -69,12 +72,16 @@ namespace YoutubeDownloaderWPF
 
 				urlProgressBar.Visibility = Visibility.Visible;
 				videoInfoClient.DownloadStringAsync(new Uri(string.Format("http://www.youtube.com/get_video_info?&video_id={0}&el=detailpage&ps=default&eurl=&gl=US&hl=en", videoId))); //<- get string
+				// only a request that started counts as seen, so a failed one is tried again
+				lastUrl = url;
 			}
 			catch { }
 		}
 
 		void videoInfoClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
 		{
+			if (sender != videoInfoClient) // a replaced request
+				return;
 			urlProgressBar.Visibility = Visibility.Hidden;
 
 			if (e.Cancelled || e.Error != null || string.IsNullOrEmpty(e.Result)) //<- use async string, but in WebClient, not use byte
