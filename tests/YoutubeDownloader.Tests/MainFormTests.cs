@@ -175,9 +175,9 @@ public class MainFormTests
             }, dialog =>
             {
                 Audio(dialog, "opus");
-                UiThread.Field<ComboBox>(dialog, "_fragments").SelectedItem = 6;
+                UiThread.Field<ComboBox>(dialog, "_fragments").SelectedItem = 8;
             });
-            Assert.Equal(new DownloadPreferences(false, true, 0, "opus", 6), DownloadPreferences.Load(out var warning));
+            Assert.Equal(new DownloadPreferences(false, true, 0, "opus", 8), DownloadPreferences.Load(out var warning));
             Assert.Null(warning);
         }
         finally { File.Delete(Path.Combine(Path.GetDirectoryName(BundledRuntime.ToolPath)!, "..", "preferences.json")); }
