@@ -204,7 +204,7 @@ static class Program
         if (!AppInstaller.IsInstalled()) { AppInstaller.RunSetup(pendingRequest); return; }
 
         // Una segunda apertura no debe preparar otra ventana.
-        using var instance = new Mutex(true, @"Local\Velvilio.SuperTubeDownloaderX", out bool firstInstance);
+        using var instance = new Mutex(true, WebHandoff.MutexName, out bool firstInstance);
         if (!firstInstance)
         {
             // A second launch only forwards its link (null when none was given) to the open

@@ -128,7 +128,7 @@ internal sealed record WebHandoff(string Url, bool Playlist, bool Audio, string 
         // time to create its window.
         for (var attempt = 0; attempt < 30; attempt++)
         {
-            var window = FindWindow(null, "SUPER TUBE DOWNLOADER X");
+            var window = FindWindow(null, StudioTheme.ApplicationName);
             if (window != IntPtr.Zero)
             {
                 // 9 is SW_RESTORE, which brings the window back from a minimized state before it
