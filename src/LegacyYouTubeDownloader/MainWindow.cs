@@ -127,7 +127,6 @@ namespace YouTubeDownloader
         public void downloadWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             WorkerHashPair pair = (WorkerHashPair)e.Argument;
-            String hashcode = pair.hashcode;
             System.ComponentModel.BackgroundWorker worker = pair.worker;
             ListViewItem lvi = pair.lvi;
 
@@ -173,7 +172,7 @@ namespace YouTubeDownloader
 
                             // Without a content length the share is unknown, so 0 stands until the end.
                             worker.ReportProgress(httpResp.ContentLength < 1 ? 0 : (int)(((float)totalWritten /
-        (float)totalDownloadSize) * 100), pair);
+        totalDownloadSize) * 100), pair);
                         }
                         if (httpResp.ContentLength < 1)
                             worker.ReportProgress(100, pair);
@@ -197,10 +196,7 @@ namespace YouTubeDownloader
             System.ComponentModel.ProgressChangedEventArgs e)
         {
             WorkerHashPair pair = (WorkerHashPair)e.UserState;
-            String hashcode = pair.hashcode;
-            System.ComponentModel.BackgroundWorker worker = pair.worker;
             ListViewItem lvi = pair.lvi;
-            
 
             if (lvi != null)
             {
@@ -345,9 +341,7 @@ namespace YouTubeDownloader
             byte[] buffer = enc.GetBytes(text);
             System.Security.Cryptography.SHA1CryptoServiceProvider cryptoTransformSHA1 = new System.Security.Cryptography.SHA1CryptoServiceProvider();
 
-            string hash = BitConverter.ToString(cryptoTransformSHA1.ComputeHash(buffer)).Replace("-", "");
-
-            return hash;
+            return BitConverter.ToString(cryptoTransformSHA1.ComputeHash(buffer)).Replace("-", "");
 
         }
 
@@ -374,7 +368,7 @@ namespace YouTubeDownloader
                     File.Create(s + ".FLV").Close();
                     return s + ".FLV";
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     for (; File.Exists(OUTPUT_DIR + @"\" + "Output " + padNumberAddFLV(i, "FLV")); i++)
                     {
@@ -406,8 +400,7 @@ namespace YouTubeDownloader
         {
             String padding = "0000000000";
             String num = "" + i;
-            String ret = padding.Substring(0, padding.Length - num.Length) + num + "." + extension;
-            return ret;
+            return padding.Substring(0, padding.Length - num.Length) + num + "." + extension;
         }
 
         private void aboutToolStripMenuItem_Click(object sender, EventArgs e)

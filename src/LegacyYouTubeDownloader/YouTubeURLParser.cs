@@ -24,10 +24,10 @@ namespace YouTubeDownloader
                     string swfArgs = "";
                     // These flags stay true while their item is still being searched for. The loop
                     // ends once both are false or the page runs out.
-                    bool videoUrlFound = true;
-                    bool titleFound = true;
+                    bool searchingVideoUrl = true;
+                    bool searchingTitle = true;
 
-                    while ((videoUrlFound || titleFound) && (line = sr.ReadLine()) != null)
+                    while ((searchingVideoUrl || searchingTitle) && (line = sr.ReadLine()) != null)
                     {
                         line = line.Trim();
                         
@@ -35,17 +35,17 @@ namespace YouTubeDownloader
                         // missing, a later matching line replaces an earlier one.
                         if(line.StartsWith("var swfArgs")){
                             swfArgs = line;
-                            videoUrlFound = false;
+                            searchingVideoUrl = false;
                         }
 
-                        if (titleFound && line.StartsWith("<title>"))
+                        if (searchingTitle && line.StartsWith("<title>"))
                         {
                             
                             // Only a title that opens its own line is found. The prefix and
                             // closing tag are removed as literal text, so any other form stays in
                             // the title.
                             title = line.Replace("<title>YouTube - ", "").Replace("</title>", "");
-                            titleFound = false;
+                            searchingTitle = false;
                         }
 
                     }
