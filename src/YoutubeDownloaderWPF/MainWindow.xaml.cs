@@ -66,8 +66,8 @@ namespace YoutubeDownloaderWPF
 			try
 			{
 				
-				var url2 = new Uri(url);
-				var queryValues = HttpUtility.ParseQueryString(url2.Query);
+				var uri = new Uri(url);
+				var queryValues = HttpUtility.ParseQueryString(uri.Query);
 				var videoId = queryValues["v"];
 
 				urlProgressBar.Visibility = Visibility.Visible;
