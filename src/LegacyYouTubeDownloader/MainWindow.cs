@@ -140,10 +140,12 @@ namespace YouTubeDownloader
                 WebRequest request = WebRequest.Create(lvi.SubItems[1].Text);
                 HttpWebResponse httpResp = (HttpWebResponse)request.GetResponse();
                 long totalDownloadSize = httpResp.ContentLength;
+                // Without a content length the share is unknown, so 0 stands until the end.
+                bool sizeUnknown = totalDownloadSize < 1;
 
                 //  Find the size of the .flv files so we can show a progress bar
                 //  ContentLength sometimes isn't set..therefore we have to do this
-                if (totalDownloadSize < 1)
+                if (sizeUnknown)
                 {
                     // 1 keeps the divisor in the progress ratio nonzero.
                     totalDownloadSize = 1;
@@ -170,11 +172,10 @@ namespace YouTubeDownloader
                             totalWritten = totalWritten + read;
                             writer.Write(buffer, 0, read);
 
-                            // Without a content length the share is unknown, so 0 stands until the end.
-                            worker.ReportProgress(httpResp.ContentLength < 1 ? 0 : (int)(((float)totalWritten /
+                            worker.ReportProgress(sizeUnknown ? 0 : (int)(((float)totalWritten /
         totalDownloadSize) * 100), pair);
                         }
-                        if (httpResp.ContentLength < 1)
+                        if (sizeUnknown)
                             worker.ReportProgress(100, pair);
                         writer.Flush();
                         writer.Close();
